@@ -4,11 +4,13 @@ using Xunit;
 
 namespace Tests;
 
-public class UpdaterTests
+public class UpdaterTests : IDisposable
 {
     private static readonly byte[] MsiSignature = { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 };
 
     private readonly string _dir = Directory.CreateTempSubdirectory("updater").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     private string Package(byte[] content)
     {
