@@ -93,7 +93,7 @@ internal static class Program
 
             // Success codes 3010 and 1641 from msiexec pass through unchanged, so the caller still
             // sees that a reboot is pending or was started; 0 stays 0.
-            return code == 0 ? 0 : code;
+            return code;
         }
         catch (Options.BadArgsException ex)
         {
